@@ -92,6 +92,8 @@ namespace BralaNor.ODBCConnector.Tests
             var restricted = ManagedStub.GetDataSourceSchema(connection, "Tables", new[] { null, null, "Items" });
             Assert.Contains("<TABLE_NAME>Items</TABLE_NAME>", restricted);
             Assert.DoesNotContain("<TABLE_NAME>Other</TABLE_NAME>", restricted);
+
+            Assert.Contains("<CollectionName>MetaDataCollections</CollectionName>", ManagedStub.GetDataSourceSchema(connection));
             ManagedStub.CloseConnection(connection);
         }
 

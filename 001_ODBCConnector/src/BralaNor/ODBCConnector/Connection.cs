@@ -88,8 +88,8 @@ namespace BralaNor.ODBCConnector
                 return new DataTable("noschema");
             }
 
-            // Only an empty name returns the list of available schema collections.
-            if (collectionName == string.Empty)
+            // A null or empty name returns the list of available schema collections.
+            if (string.IsNullOrEmpty(collectionName))
             {
                 return connection.GetSchema();
             }
