@@ -121,6 +121,23 @@ namespace BralaNor.ODBCConnector.Tests
         }
 
         [Fact]
+        public void TestConnectionSchemaCarriesDbTypeNames()
+        {
+            var connection = ManagedStub.CreateConnection("___TEST___");
+            var statement = ManagedStub.ExecuteQuery(ManagedStub.CreateStatement(connection, 0), "SELECT anything");
+
+            var columns = XDocument.Parse(ManagedStub.GetSchema(statement))
+                .Descendants(XName.Get("element", "http://www.w3.org/2001/XMLSchema"))
+                .Where(e => e.Attribute("type") != null)
+                .ToDictionary(e => e.Attribute("name").Value, e => (string)e.Attribute("dbTypeName"));
+            Assert.Equal("TINYINT", columns["ByteColumn"]);
+            Assert.Equal("unknown", columns["GuidColumn"]);
+            Assert.Equal("NUMERIC", columns["NumericColumn"]);
+            ManagedStub.CloseStatement(statement);
+            ManagedStub.CloseConnection(connection);
+        }
+
+        [Fact]
         public void ReportsFailingConnectionsAndUnknownHandles()
         {
             Assert.Throws<ArgumentException>(() => ManagedStub.CreateConnection("ALWAYSFAILINGCONNECTION"));

@@ -114,8 +114,8 @@ namespace BralaNor.ODBCConnector.Fake
             var schemaCopy = new DataTable("Schema");
             TableSerialization.ReadSchemaFromXmlString(schemaCopy, schemaAsText);
 
-            // Entries follow column order and supply only dbTypeName. Types with no database
-            // counterpart are marked unknown.
+            // Entries follow column order and supply dbTypeName; the loop below gives each the
+            // ordinal of its column. Types with no database counterpart are marked unknown.
             var metaDatas = new List<ColumnMetaData>()
             {
                 new ColumnMetaData("ByteColumn", new Dictionary<string, string>(){{ "dbTypeName", "TINYINT" }} ),
@@ -137,6 +137,11 @@ namespace BralaNor.ODBCConnector.Fake
                 new ColumnMetaData("DecimalColumn", new Dictionary<string, string>(){{ "dbTypeName", "DECIMAL" }} ),
                 new ColumnMetaData("NumericColumn", new Dictionary<string, string>(){{ "dbTypeName", "NUMERIC" }})
             };
+
+            for (int i = 0; i < metaDatas.Count; i++)
+            {
+                metaDatas[i].ColumnOrdinal = i.ToString();
+            }
 
             return ColumnMetaDataService.UpdateSchemaWithMetaDate(TableSerialization.GetSchemaXmlFromTable(schemaCopy), metaDatas);
         }
