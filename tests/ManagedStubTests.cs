@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
@@ -49,6 +50,23 @@ namespace BralaNor.ODBCConnector.Tests
             return connectionString;
         }
 
+        /// <summary>
+        /// Gets the column elements of a result's XML schema.
+        /// </summary>
+        internal static List<XElement> Columns(string schema)
+        {
+            return XDocument.Parse(schema).Descendants(XName.Get("element", "http://www.w3.org/2001/XMLSchema"))
+                .Where(e => e.Attribute("type") != null).ToList();
+        }
+
+        /// <summary>
+        /// Gets the rowCount of a batch of rows.
+        /// </summary>
+        private static int RowCount(string batch)
+        {
+            return JsonDocument.Parse(batch).RootElement.GetProperty("rowCount").GetInt32();
+        }
+
         [Fact]
         public void QueriesARealDataSourceInBatches()
         {
@@ -56,9 +74,7 @@ namespace BralaNor.ODBCConnector.Tests
             var statement = ManagedStub.CreateStatement(connection, 0);
             Assert.Equal(statement, ManagedStub.ExecuteQuery(statement, "SELECT Id, Name, Id FROM Items ORDER BY Id"));
 
-            var schema = XDocument.Parse(ManagedStub.GetSchema(statement));
-            var columns = schema.Descendants(XName.Get("element", "http://www.w3.org/2001/XMLSchema"))
-                .Where(e => e.Attribute("type") != null).ToList();
+            var columns = Columns(ManagedStub.GetSchema(statement));
             Assert.Equal(new[] { "Id", "Name", "Id_2" }, columns.Select(c => c.Attribute("name").Value));
             foreach (var column in columns)
             {
@@ -69,7 +85,7 @@ namespace BralaNor.ODBCConnector.Tests
             var first = ManagedStub.NextRows(statement, 2);
             var second = ManagedStub.NextRows(statement, 2);
             Assert.Null(ManagedStub.NextRows(statement, 2));
-            Assert.Equal(2, JsonDocument.Parse(first).RootElement.GetProperty("rowCount").GetInt32());
+            Assert.Equal(2, RowCount(first));
             Assert.Equal(JsonValueKind.Null, JsonDocument.Parse(first).RootElement.GetProperty("rows")[1][1].ValueKind);
             Assert.Contains("\"say \\\"hi\\\" \\\\ there\"", second);
             var row = JsonDocument.Parse(second).RootElement.GetProperty("rows")[0];
@@ -111,13 +127,13 @@ namespace BralaNor.ODBCConnector.Tests
             }
 
             var batches = ReadAll("___TEST___", 10);
-            Assert.Equal(10, JsonDocument.Parse(batches[0]).RootElement.GetProperty("rowCount").GetInt32());
-            Assert.Equal(2, JsonDocument.Parse(batches[1]).RootElement.GetProperty("rowCount").GetInt32());
+            Assert.Equal(10, RowCount(batches[0]));
+            Assert.Equal(2, RowCount(batches[1]));
             Assert.Null(batches[2]);
             Assert.Equal(batches, ReadAll("___TEST___", 10));
 
             var unlimited = ReadAll("___TESTUNLIMITED___", 10);
-            Assert.All(unlimited, b => Assert.Equal(10, JsonDocument.Parse(b).RootElement.GetProperty("rowCount").GetInt32()));
+            Assert.All(unlimited, b => Assert.Equal(10, RowCount(b)));
         }
 
         [Fact]
@@ -126,9 +142,7 @@ namespace BralaNor.ODBCConnector.Tests
             var connection = ManagedStub.CreateConnection("___TEST___");
             var statement = ManagedStub.ExecuteQuery(ManagedStub.CreateStatement(connection, 0), "SELECT anything");
 
-            var columns = XDocument.Parse(ManagedStub.GetSchema(statement))
-                .Descendants(XName.Get("element", "http://www.w3.org/2001/XMLSchema"))
-                .Where(e => e.Attribute("type") != null)
+            var columns = Columns(ManagedStub.GetSchema(statement))
                 .ToDictionary(e => e.Attribute("name").Value, e => (string)e.Attribute("dbTypeName"));
             Assert.Equal("TINYINT", columns["ByteColumn"]);
             Assert.Equal("unknown", columns["GuidColumn"]);

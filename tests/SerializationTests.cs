@@ -72,12 +72,9 @@ namespace BralaNor.ODBCConnector.Tests
             table.Columns.Add("Ship Date", typeof(DateTime)).ExtendedProperties["columnOrdinal"] = "1";
             var metaData = new ColumnMetaData("Ship Date", new Dictionary<string, string> { { "dbTypeName", "DATE" } }) { ColumnOrdinal = "0" };
 
-            var schema = XDocument.Parse(ColumnMetaDataService.UpdateSchemaWithMetaDate(
+            var columns = ManagedStubTests.Columns(ColumnMetaDataService.UpdateSchemaWithMetaDate(
                 TableSerialization.GetSchemaXmlFromTable(table),
                 new List<ColumnMetaData> { metaData }));
-
-            var columns = schema.Descendants(XName.Get("element", "http://www.w3.org/2001/XMLSchema"))
-                .Where(e => e.Attribute("type") != null).ToList();
             Assert.Equal("Order Date", columns[0].Attribute("name").Value);
             Assert.Equal("DATE", columns[0].Attribute("dbTypeName").Value);
             Assert.Equal("Ship_x0020_Date", columns[1].Attribute("name").Value);
