@@ -116,23 +116,23 @@ namespace BralaNor.ODBCConnector.Tests
         [Fact]
         public void TestConnectionsServeRandomRows()
         {
-            string[] ReadAll(string connectionString, int batchSize)
+            string[] ReadAll(string connectionString)
             {
                 var connection = ManagedStub.CreateConnection(connectionString);
                 var statement = ManagedStub.ExecuteQuery(ManagedStub.CreateStatement(connection, 0), "SELECT anything");
-                var batches = new[] { ManagedStub.NextRows(statement, batchSize), ManagedStub.NextRows(statement, batchSize), ManagedStub.NextRows(statement, batchSize) };
+                var batches = new[] { ManagedStub.NextRows(statement, 10), ManagedStub.NextRows(statement, 10), ManagedStub.NextRows(statement, 10) };
                 ManagedStub.CloseStatement(statement);
                 ManagedStub.CloseConnection(connection);
                 return batches;
             }
 
-            var batches = ReadAll("___TEST___", 10);
+            var batches = ReadAll("___TEST___");
             Assert.Equal(10, RowCount(batches[0]));
             Assert.Equal(2, RowCount(batches[1]));
             Assert.Null(batches[2]);
-            Assert.Equal(batches, ReadAll("___TEST___", 10));
+            Assert.Equal(batches, ReadAll("___TEST___"));
 
-            var unlimited = ReadAll("___TESTUNLIMITED___", 10);
+            var unlimited = ReadAll("___TESTUNLIMITED___");
             Assert.All(unlimited, b => Assert.Equal(10, RowCount(b)));
         }
 
