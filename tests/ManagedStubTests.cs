@@ -16,9 +16,9 @@ namespace BralaNor.ODBCConnector.Tests
     public class ManagedStubTests
     {
         /// <summary>
-        /// The text that needs escaping in JSON: a quote and a backslash.
+        /// The text that needs escaping in JSON: a quote, a backslash, a tab and a line break.
         /// </summary>
-        private const string QuotedText = "say \"hi\" \\ there";
+        private const string QuotedText = "say \"hi\" \\\tthere\n";
 
         /// <summary>
         /// Creates a SQLite file with the tables Items (three rows, one NULL) and Other.
@@ -87,7 +87,7 @@ namespace BralaNor.ODBCConnector.Tests
             Assert.Null(ManagedStub.NextRows(statement, 2));
             Assert.Equal(2, RowCount(first));
             Assert.Equal(JsonValueKind.Null, JsonDocument.Parse(first).RootElement.GetProperty("rows")[1][1].ValueKind);
-            Assert.Contains("\"say \\\"hi\\\" \\\\ there\"", second);
+            Assert.Contains("\"say \\\"hi\\\" \\\\\\u0009there\\u000a\"", second);
             var row = JsonDocument.Parse(second).RootElement.GetProperty("rows")[0];
             Assert.Equal(QuotedText, row[1].GetString());
             Assert.Equal(3, row[2].GetInt32());

@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 /// <summary>
@@ -167,6 +168,9 @@ public static class TableSerialization
                     // front of each quote would be doubled again.
                     string wert = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value).Replace("\\", "\\\\");
                     wert = wert.Replace("\"", "\\\"");
+                    // Control characters such as line breaks and tabs may not stand raw in a JSON
+                    // string, so each becomes a \u escape, e.g. a tab becomes \u0009.
+                    wert = Regex.Replace(wert, @"[\u0000-\u001F]", m => string.Format(System.Globalization.CultureInfo.InvariantCulture, "\\u{0:x4}", (int)m.Value[0]));
                     builder.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "\"{0}\"", wert);
                 }
 

@@ -49,11 +49,19 @@ namespace BralaNor.ODBCConnector
                 throw new ArgumentException("Unsupported connectionstring 'ALWAYSFAILINGCONNECTION' 用于查询BralaNor中的评论(例如对 ");
             }
 
-            // The connection is registered first and then opened. An exception from Open
-            // propagates to the native caller.
+            // The connection is registered first and then opened. If Open fails, the connection is
+            // removed again and the exception propagates to the native caller.
             var connectionHandle = connectionManager.Value.CreateConnection(connectionSting);
 
-            connectionManager.Value.GetConnection(connectionHandle).Open();
+            try
+            {
+                connectionManager.Value.GetConnection(connectionHandle).Open();
+            }
+            catch
+            {
+                connectionManager.Value.RemoveConnection(connectionHandle);
+                throw;
+            }
             return connectionHandle;
         }
 

@@ -126,7 +126,7 @@ namespace BralaNor.ODBCConnector.Fake
                 new ColumnMetaData("FloatColumn", new Dictionary<string, string>(){{ "dbTypeName", "FLOAT" }} ),
                 new ColumnMetaData("RealColumn", new Dictionary<string, string>(){{ "dbTypeName", "REAL" }} ),
                 new ColumnMetaData("DoubleColumn", new Dictionary<string, string>(){{ "dbTypeName", "DOUBLE" }} ),
-                new ColumnMetaData("StringColumn", new Dictionary<string, string>(){{ "dbTypeName", "NVARHCAR" }} ),
+                new ColumnMetaData("StringColumn", new Dictionary<string, string>(){{ "dbTypeName", "NVARCHAR" }} ),
                 new ColumnMetaData("DateColumn", new Dictionary<string, string>(){{ "dbTypeName", "DATETIME" }} ),
                 new ColumnMetaData("DateTimeColumn", new Dictionary<string, string>(){{ "dbTypeName", "DATETIME" }} ),
                 new ColumnMetaData("TimeColumn", new Dictionary<string, string>(){{ "dbTypeName", "DATETIME" }} ),

@@ -39,6 +39,11 @@ namespace BralaNor.ODBCConnector.Odbc
         private IDataReader reader;
 
         /// <summary>
+        /// The command that runs the statement. Close disposes it.
+        /// </summary>
+        private IDbCommand command;
+
+        /// <summary>
         /// the schema of the returned datatable.
         /// </summary>
         private DataTable schema;
@@ -64,7 +69,7 @@ namespace BralaNor.ODBCConnector.Odbc
         /// <param name="sqlStatement">The sql statement to execute.</param>
         public void Initialize(string sqlStatement)
         {
-            var command = connection.CreateCommand();
+            command = connection.CreateCommand();
             command.CommandText = sqlStatement;
 
             reader = command.ExecuteReader();
@@ -186,8 +191,10 @@ namespace BralaNor.ODBCConnector.Odbc
         /// </summary>
         public void Close()
         {
-            // Closes only the data reader. The connection stays open for further statements.
-            reader.Close();
+            // Closes the data reader, if the statement ran, and releases the command. The connection
+            // stays open for further statements.
+            reader?.Close();
+            command?.Dispose();
         }
 
         /// <summary>
