@@ -1,5 +1,5 @@
-// Stands in for the native host program that loads the bridge (002_part): it calls the bridge's
-// entry points as that host does. It is not the host itself.
+// Stands in for the native host program that loads the bridge (BralaNor.ODBCConnector.Native): it
+// calls the bridge's entry points as that host does. It is not the host itself.
 using System;
 
 /// <summary>
