@@ -72,7 +72,7 @@ namespace BralaNor.ODBCConnector.Tests
             table.Columns.Add("Ship Date", typeof(DateTime)).ExtendedProperties["columnOrdinal"] = "1";
             var metaData = new ColumnMetaData("Ship Date", new Dictionary<string, string> { { "dbTypeName", "DATE" } }) { ColumnOrdinal = "0" };
 
-            var columns = ManagedStubTests.Columns(ColumnMetaDataService.UpdateSchemaWithMetaDate(
+            var columns = ManagedStubTests.Columns(ColumnMetaDataService.UpdateSchemaWithMetaData(
                 TableSerialization.GetSchemaXmlFromTable(table),
                 new List<ColumnMetaData> { metaData }));
             Assert.Equal("Order Date", columns[0].Attribute("name").Value);

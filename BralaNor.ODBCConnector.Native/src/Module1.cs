@@ -101,9 +101,9 @@ internal class Module1
 	/// <summary>
 	/// Both pointers must reference null-terminated UTF-16 strings; always returns 0.
 	/// </summary>
-	internal static unsafe int TestSequence(char* connectionSting, char* statement)
+	internal static unsafe int TestSequence(char* connectionString, char* statement)
 	{
-		int connection = BralaNor.ODBCConnector.ManagedStub.CreateConnection(new string(connectionSting));
+		int connection = BralaNor.ODBCConnector.ManagedStub.CreateConnection(new string(connectionString));
 		int statementHandle = BralaNor.ODBCConnector.ManagedStub.CreateStatement(connection, 0);
 		BralaNor.ODBCConnector.ManagedStub.GetDataSourceSchema(connection, null, null);
 		int resultSet = BralaNor.ODBCConnector.ManagedStub.ExecuteQuery(statementHandle, new string(statement));

@@ -139,8 +139,8 @@ public static class TableSerialization
                 else if (value is byte[])
                 {
                     // Binary values become base64 strings, which need no escaping.
-                    string wert = Convert.ToBase64String((byte[])value);
-                    builder.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "\"{0}\"", wert);
+                    string text = Convert.ToBase64String((byte[])value);
+                    builder.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "\"{0}\"", text);
                 }
                 else if (value is bool)
                 {
@@ -166,12 +166,12 @@ public static class TableSerialization
                 {
                     // Backslashes must be escaped before quotes. Otherwise the backslash added in
                     // front of each quote would be doubled again.
-                    string wert = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value).Replace("\\", "\\\\");
-                    wert = wert.Replace("\"", "\\\"");
+                    string text = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value).Replace("\\", "\\\\");
+                    text = text.Replace("\"", "\\\"");
                     // Control characters such as line breaks and tabs may not stand raw in a JSON
                     // string, so each becomes a \u escape, e.g. a tab becomes \u0009.
-                    wert = Regex.Replace(wert, @"[\u0000-\u001F]", m => string.Format(System.Globalization.CultureInfo.InvariantCulture, "\\u{0:x4}", (int)m.Value[0]));
-                    builder.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "\"{0}\"", wert);
+                    text = Regex.Replace(text, @"[\u0000-\u001F]", m => string.Format(System.Globalization.CultureInfo.InvariantCulture, "\\u{0:x4}", (int)m.Value[0]));
+                    builder.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "\"{0}\"", text);
                 }
 
                 columnIndex++;

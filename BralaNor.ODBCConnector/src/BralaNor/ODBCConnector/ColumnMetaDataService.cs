@@ -18,7 +18,7 @@ namespace BralaNor.ODBCConnector
         /// <param name="schema">the xml schema description which should be changed.</param>
         /// <param name="metaDatas">the meta datas that should be added to the schema.</param>
         /// <returns>The changed schema, including meta data.</returns>
-        public static string UpdateSchemaWithMetaDate(string schema, List<ColumnMetaData> metaDatas)
+        public static string UpdateSchemaWithMetaData(string schema, List<ColumnMetaData> metaDatas)
         {
             XDocument xmlDoc = XDocument.Parse(schema);
 
@@ -33,8 +33,8 @@ namespace BralaNor.ODBCConnector
             // Selects the column elements inside the element named Schema. Requiring both name and
             // type leaves out the table element itself, so every table passed in must be named
             // Schema.
-            var schemaColumnNames = xmlDoc.XPathSelectElements("//*[@name='Schema']//xs:element[@name and @type]", ns);
-            foreach (var element in schemaColumnNames)
+            var columnElements = xmlDoc.XPathSelectElements("//*[@name='Schema']//xs:element[@name and @type]", ns);
+            foreach (var element in columnElements)
             {
                 // the column name is stored xml encoded in the schema; it is written back decoded.
                 string name = element.Attribute("name").Value;
@@ -43,7 +43,7 @@ namespace BralaNor.ODBCConnector
                 string columnOrdinal = element.Attribute(msPropNamespace + "columnOrdinal").Value;
                 // DecodeName turns escapes back into characters, e.g. Order_x0020_Date becomes
                 // Order Date.
-                string nameWithoutBrackets = XmlConvert.DecodeName(name);
+                string decodedName = XmlConvert.DecodeName(name);
 
                 // Columns are matched by ordinal, not by name, so duplicate or renamed column
                 // names still find their metadata.
@@ -58,7 +58,7 @@ namespace BralaNor.ODBCConnector
                     }
 
                     // The name is decoded only for columns that have metadata.
-                    element.SetAttributeValue("name", nameWithoutBrackets);
+                    element.SetAttributeValue("name", decodedName);
                 }
             }
 

@@ -38,11 +38,11 @@ namespace BralaNor.ODBCConnector
         /// <summary>
         /// Creates a new connection to a datasource.
         /// </summary>
-        /// <param name="connectionSting">The connection string fordatasource.</param>
+        /// <param name="connectionString">The connection string fordatasource.</param>
         /// <returns>The indentity (handle) of the connection.</returns>
-        public static int CreateConnection(string connectionSting)
+        public static int CreateConnection(string connectionString)
         {
-            if (connectionSting == "ALWAYSFAILINGCONNECTION")
+            if (connectionString == "ALWAYSFAILINGCONNECTION")
             {
                 // This connection string always fails, to allow checking
                 // the handling of a failing connection within BralaNor.
@@ -51,7 +51,7 @@ namespace BralaNor.ODBCConnector
 
             // The connection is registered first and then opened. If Open fails, the connection is
             // removed again and the exception propagates to the native caller.
-            var connectionHandle = connectionManager.Value.CreateConnection(connectionSting);
+            var connectionHandle = connectionManager.Value.CreateConnection(connectionString);
 
             try
             {

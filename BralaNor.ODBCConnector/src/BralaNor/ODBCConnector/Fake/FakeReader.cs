@@ -39,9 +39,9 @@ namespace BralaNor.ODBCConnector.Fake
         /// By default the fixed seed 1 gives the same values in every run, so tests can compare
         /// results. Otherwise the generator is seeded from the clock.
         /// </summary>
-        public FakeReader(bool reproducableRandomResults = true)
+        public FakeReader(bool reproducibleRandomResults = true)
         {
-            if (!reproducableRandomResults)
+            if (!reproducibleRandomResults)
             {
                 this.random = new Random();
                 this.MaxCount = 10000;
@@ -143,14 +143,14 @@ namespace BralaNor.ODBCConnector.Fake
                 metaDatas[i].ColumnOrdinal = i.ToString();
             }
 
-            return ColumnMetaDataService.UpdateSchemaWithMetaDate(TableSerialization.GetSchemaXmlFromTable(schemaCopy), metaDatas);
+            return ColumnMetaDataService.UpdateSchemaWithMetaData(TableSerialization.GetSchemaXmlFromTable(schemaCopy), metaDatas);
         }
 
         /// <summary>
         /// creates a new (random) guid.
         /// </summary>
         /// <returns>A random guid.</returns>
-        private Guid CreatGuid()
+        private Guid CreateGuid()
         {
             using(var md5Hasher = MD5.Create())
             {
@@ -189,8 +189,8 @@ namespace BralaNor.ODBCConnector.Fake
             }
 
             // A batch size of zero or less returns an empty table without advancing.
-            var reapedCount = batchSize;
-            while (reapedCount > 0)
+            var remainingCount = batchSize;
+            while (remainingCount > 0)
             {
                 // stop at the maximum number of rows
                 if (this.currentPosition >= this.MaxCount)
@@ -208,7 +208,7 @@ namespace BralaNor.ODBCConnector.Fake
                             values.Add(random.Next(10) >= 5);
                             break;
                         case "String":
-                            values.Add("Random String 用于查询BralaNor中的评论(例如对于主表、附表或变动表中数值的评论)" + CreatGuid().ToString());
+                            values.Add("Random String 用于查询BralaNor中的评论(例如对于主表、附表或变动表中数值的评论)" + CreateGuid().ToString());
                             break;
                         case "Byte":
                             // The unchecked cast keeps the low 8 bits of the random int.
@@ -247,25 +247,25 @@ namespace BralaNor.ODBCConnector.Fake
                             values.Add((double)random.NextDouble());
                             break;
                         case "Guid":
-                            values.Add(CreatGuid());
+                            values.Add(CreateGuid());
                             break;
                         case "DateTime":
                             // new DateTime(1900) is 1900 ticks after 1 January 0001, not the year
                             // 1900. Adding up to 2^31 seconds, about 68 years, keeps every value
                             // in the first century.
-                            DateTime tmp = new DateTime(1900).AddSeconds(random.Next());
+                            DateTime randomDateTime = new DateTime(1900).AddSeconds(random.Next());
                             switch (column.ColumnName)
                             {
                                 case "DateColumn":
                                     // Removing the time of day leaves midnight of the same date.
-                                    values.Add(tmp.Subtract(new TimeSpan(tmp.Hour, tmp.Minute, tmp.Second)));
+                                    values.Add(randomDateTime.Subtract(new TimeSpan(randomDateTime.Hour, randomDateTime.Minute, randomDateTime.Second)));
                                     break;
                                 case "TimeColumn":
                                     // Only the time of day is kept, placed on 1 January 1900.
-                                    values.Add(new DateTime(1900, 1, 1, tmp.Hour, tmp.Minute, tmp.Second));
+                                    values.Add(new DateTime(1900, 1, 1, randomDateTime.Hour, randomDateTime.Minute, randomDateTime.Second));
                                     break;
                                 default:
-                                    // Draws a fresh random value rather than reusing tmp.
+                                    // Draws a fresh random value rather than reusing randomDateTime.
                                     values.Add(new DateTime(1900).AddSeconds(random.Next()));
                                     break;
                             }
@@ -284,7 +284,7 @@ namespace BralaNor.ODBCConnector.Fake
 
                 // Values were collected in column order, matching result.Columns.
                 result.LoadDataRow(values.ToArray(), true);
-                reapedCount--;
+                remainingCount--;
                 currentPosition++;
             }
 

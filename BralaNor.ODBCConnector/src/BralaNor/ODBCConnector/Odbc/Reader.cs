@@ -83,7 +83,7 @@ namespace BralaNor.ODBCConnector.Odbc
                 throw new ArgumentException("can't get schema table from connection.");
             }
 
-            // The schema table is turned into XML so ColumnMetaData can look up ColumnSize,
+            // The schema table is turned into XML so ReadColumnMetaData can look up ColumnSize,
             // NumericPrecision and NumericScale per column by XPath.
             var xmlSchema = XDocument.Parse(TableSerialization.GetXmlFromTable(schema));
 
@@ -94,7 +94,7 @@ namespace BralaNor.ODBCConnector.Odbc
             {
                 var row = schema.Rows[columnIndex];
                 var columnName = row["ColumnName"].ToString();
-                var metaData = ColumnMetaData(row["ColumnOrdinal"].ToString(), columnName, xmlSchema);
+                var metaData = ReadColumnMetaData(row["ColumnOrdinal"].ToString(), columnName, xmlSchema);
 
                 // store the data source type name of the column, because a join of two tables requires
                 // them to have the corresponding DBTypes, that BralaNor is aware of.
@@ -105,7 +105,7 @@ namespace BralaNor.ODBCConnector.Odbc
 
             // BralaNor receives the XSD of an empty result table named Schema, the name
             // ColumnMetaDataService selects on, with the collected metadata added.
-            schemaText = ColumnMetaDataService.UpdateSchemaWithMetaDate(
+            schemaText = ColumnMetaDataService.UpdateSchemaWithMetaData(
                 TableSerialization.GetSchemaXmlFromTable(CreateResultTable("Schema")),
                 metaDatas);
         }
@@ -131,18 +131,18 @@ namespace BralaNor.ODBCConnector.Odbc
 
             foreach (DataRow row in schema.Rows)
             {
-                var name1 = Convert.ToString(row["ColumnName"]);
+                var columnName = Convert.ToString(row["ColumnName"]);
                 // Duplicate names, e.g. from a join, get the ordinal appended: a second Id at
                 // ordinal 3 becomes Id_3. Every call renames the same way, so batches match the
                 // schema.
-                if (dataTable.Columns.Contains(name1))
+                if (dataTable.Columns.Contains(columnName))
                 {
-                    name1 += "_" + Convert.ToString(row["ColumnOrdinal"]);
+                    columnName += "_" + Convert.ToString(row["ColumnOrdinal"]);
                 }
 
                 // IsUnique, AllowDBNull and IsAutoIncrement are cast directly, so the schema table
                 // must hold non-null booleans there.
-                var column = new DataColumn(name1, (Type)row["DataType"])
+                var column = new DataColumn(columnName, (Type)row["DataType"])
                 {
                     Unique = (bool)row["IsUnique"],
                     AllowDBNull = (bool)row["AllowDBNull"],
@@ -167,7 +167,7 @@ namespace BralaNor.ODBCConnector.Odbc
         /// <param name="columnName">the name of the column.</param>
         /// <param name="xmlSchema">the serialized schema table.</param>
         /// <returns>The meta data of the column.</returns>
-        public static ColumnMetaData ColumnMetaData(string columnOrdinal, string columnName, XDocument xmlSchema)
+        public static ColumnMetaData ReadColumnMetaData(string columnOrdinal, string columnName, XDocument xmlSchema)
         {
             var metaData = new ColumnMetaData() { ColumnOrdinal = columnOrdinal, ColumnName = columnName };
 
