@@ -178,7 +178,7 @@ namespace BralaNor.ODBCConnector
                         readerHandle));
             }
 
-            var dataTable = reader?.ReadNext(batchSize);
+            var dataTable = reader.ReadNext(batchSize);
             // Once the rows are used up the table is empty and the result is null, which marks the
             // end for the caller.
             return TableSerialization.GetJsonFromTable(dataTable);

@@ -45,8 +45,7 @@ namespace BralaNor.ODBCConnector
             // the counter wraps to int.MinValue.
             int connectionHandle = Interlocked.Increment(ref connectionHandleCounter);
 
-            var connection = new Connection(connectionString);
-            this.connections[connectionHandle] = connection;
+            this.connections[connectionHandle] = new Connection(connectionString);
             return connectionHandle;
         }
 

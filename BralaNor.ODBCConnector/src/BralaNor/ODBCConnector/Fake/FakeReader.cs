@@ -215,11 +215,11 @@ namespace BralaNor.ODBCConnector.Fake
                             values.Add((byte)random.Next());
                             break;
                         case "Int16":
-                            // Next(32767) gives 0 to 32766, always within short range.
-                            values.Add((short)random.Next(32767));
+                            // Next(short.MaxValue) gives 0 to 32766, always within short range.
+                            values.Add((short)random.Next(short.MaxValue));
                             break;
                         case "Int32":
-                            values.Add((int)random.Next());
+                            values.Add(random.Next());
                             break;
                         case "Int64":
                             // Both factors are below 2^31, so the product stays below 2^62 and
@@ -228,7 +228,7 @@ namespace BralaNor.ODBCConnector.Fake
                             break;
                         case "UInt16":
                             // Only 0 to 32766 is produced, the lower half of the ushort range.
-                            values.Add((ushort)random.Next(32767));
+                            values.Add((ushort)random.Next(short.MaxValue));
                             break;
                         case "UInt32":
                             // Next() is never negative, so the cast never wraps and values stay
@@ -244,7 +244,7 @@ namespace BralaNor.ODBCConnector.Fake
                             values.Add((float)random.Next() / random.Next());
                             break;
                         case "Double":
-                            values.Add((double)random.NextDouble());
+                            values.Add(random.NextDouble());
                             break;
                         case "Guid":
                             values.Add(CreateGuid());

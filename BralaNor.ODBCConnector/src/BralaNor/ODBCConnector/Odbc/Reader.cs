@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.Odbc;
-using System.Globalization;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Collections.Generic;
@@ -98,8 +97,7 @@ namespace BralaNor.ODBCConnector.Odbc
 
                 // store the data source type name of the column, because a join of two tables requires
                 // them to have the corresponding DBTypes, that BralaNor is aware of.
-                var type = reader.GetDataTypeName(columnIndex);
-                metaData.MetaDatas["dbTypeName"] = type;
+                metaData.MetaDatas["dbTypeName"] = reader.GetDataTypeName(columnIndex);
                 metaDatas.Add(metaData);
             }
 
@@ -152,7 +150,7 @@ namespace BralaNor.ODBCConnector.Odbc
                 // Stored as an extended property so it appears as msprop:columnOrdinal in the XSD,
                 // where metadata is matched to columns.
                 column.ExtendedProperties["columnOrdinal"] =
-                    (object)Convert.ToInt32(row["ColumnOrdinal"]);
+                    Convert.ToInt32(row["ColumnOrdinal"]);
 
                 dataTable.Columns.Add(column);
             }
@@ -180,7 +178,7 @@ namespace BralaNor.ODBCConnector.Odbc
                 var element = xmlSchema.XPathSelectElements(xpathString).Where(t => t.Value == columnName)
                 .FirstOrDefault().Parent.Element(schemaMapping.Item1);
                 // The element text is stored unchanged, e.g. "10" for a column size of 10.
-                metaData.MetaDatas[schemaMapping.Item2] = element.Value.ToString(CultureInfo.InvariantCulture);
+                metaData.MetaDatas[schemaMapping.Item2] = element.Value;
             }
 
             return metaData;
